@@ -117,7 +117,11 @@ namespace WxEmojiSearch
             // = 980.
             if (_initialSized) return;
             _initialSized = true;
+#if MONO
+            var scale = Theme.Scale(this);
+#else
             var scale = DeviceDpi / 96F;
+#endif
             var work = Screen.FromHandle(Handle).WorkingArea;
             var width = Math.Min((int)Math.Round(1020 * scale), Math.Max(720, work.Width - 60));
             var height = Math.Min((int)Math.Round(720 * scale), Math.Max(520, work.Height - 60));
@@ -129,6 +133,7 @@ namespace WxEmojiSearch
             LayoutChildren();
         }
 
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             base.OnDpiChanged(e);
@@ -136,6 +141,7 @@ namespace WxEmojiSearch
             LayoutChildren();
             Invalidate();
         }
+#endif
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -484,7 +484,9 @@ namespace WxFav
                     return;
                 }
                 try {
+#if !MONO
                     Native.Prepare();
+#endif
                     using (MainForm main=new MainForm())
                     using (YyPortService service=new YyPortService(main)){
                         YyPortService.Current=service;main.StartupRequired=true;

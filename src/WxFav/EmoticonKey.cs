@@ -36,10 +36,10 @@ namespace WxFav
             keyIssue = NotFound;
             try
             {
-                Process[] running = Process.GetProcessesByName("Weixin");
-                if (running.Length == 0) { keyIssue = NotRunning; return null; }
                 // 微信登录的是另一个账号，它的内存里没有这个账号的密钥
                 if (!sameAccount) { keyIssue = OtherAccount; return null; }
+                Process[] running = Process.GetProcessesByName("Weixin");
+                if (running.Length == 0) { keyIssue = NotRunning; return null; }
                 List<byte[]> samples = new List<byte[]>();
                 foreach (string file in hint)
                 {

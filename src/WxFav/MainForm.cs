@@ -41,6 +41,8 @@ namespace WxFav
             accountBox.DropDownStyle = ComboBoxStyle.DropDownList;
             accountBox.Width = 200;
             accountBox.Visible = false;
+            accountBox.FormattingEnabled = true;
+            accountBox.Format += delegate(object sender, ListControlConvertEventArgs e) { e.Value = ((Account)e.ListItem).Name; };
             accountBox.SelectedIndexChanged += async delegate
             {
                 Account chosen = accountBox.SelectedItem as Account;
@@ -176,12 +178,15 @@ namespace WxFav
         void ClearTiles()
         {
             generation++;
-            foreach (StickerTile tile in tiles.Controls)
+            List<StickerTile> old = new List<StickerTile>();
+            foreach (StickerTile tile in tiles.Controls) old.Add(tile);
+            tiles.Controls.Clear();
+            foreach (StickerTile tile in old)
             {
                 if (tile.StaticImage != null) tile.StaticImage.Dispose();
                 if (tile.Animation != null) tile.Animation.Dispose();
+                tile.Dispose();
             }
-            tiles.Controls.Clear();
         }
 
         async Task Scan()

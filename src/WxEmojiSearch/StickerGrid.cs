@@ -254,14 +254,17 @@ namespace WxEmojiSearch
             }
         }
 
-        /// <summary>A centred line of text, and a retry link under it for an error.</summary>
+        /// <summary>A centred line of text, and a retry link after it for an error.</summary>
         private void Message(Graphics g, Font font, string text, Rectangle area, bool retry)
         {
-            var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak;
-            if (!retry) { TextRenderer.DrawText(g, text, font, area, Theme.Muted, flags); return; }
-            var height = (int)Math.Round(28 * Zoom);
-            TextRenderer.DrawText(g, text, font, new Rectangle(area.X, area.Y, area.Width, area.Height / 2 + height / 2), Theme.Danger, flags);
-            _retry = new Rectangle(area.X + area.Width / 2 - 40, area.Y + area.Height / 2 + height / 2, 80, height);
+            var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
+            var width = TextRenderer.MeasureText(text, font, Size.Empty, flags).Width;
+            var link = retry ? TextRenderer.MeasureText("重试", font, Size.Empty, flags).Width : 0;
+            var gap = retry ? (int)Math.Round(12 * Zoom) : 0;
+            var left = area.X + (area.Width - width - gap - link) / 2;
+            TextRenderer.DrawText(g, text, font, new Rectangle(left, area.Y, width, area.Height), retry ? Theme.Danger : Theme.Muted, flags);
+            if (!retry) return;
+            _retry = new Rectangle(left + width + gap, area.Y, link, area.Height);
             TextRenderer.DrawText(g, "重试", font, _retry, Theme.Green, flags);
         }
 

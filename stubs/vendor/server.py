@@ -5,7 +5,8 @@ Serves the import policy, the update manifest (signed with this stand-in's own k
 program rightly refuses), a keyword search over a small catalog of sample stickers, and the
 sticker images. Settings, as files in the state folder (setup.sh makes it):
   import-off         the policy answers enabled: false
-  fail-next-search   the next search request fails with 503 (the file is then removed)
+  fail-next-search   the next search request fails with 503 (the file is then removed); a page
+                     number in the file makes it the next request for that page
 Every request is logged to requests.log there.
 """
 import base64, json, os, ssl, subprocess, sys, time
@@ -62,12 +63,16 @@ class Handler(BaseHTTPRequestHandler):
         elif path == "update":
             self.send(200, manifest(self.headers.get("X-Nonce", "")))
         elif path == "search":
+            query = parse_qs(url.query)
+            page = max(1, int(query.get("page", ["1"])[0]))
             flag = os.path.join(STATE, "fail-next-search")
             if os.path.exists(flag):
-                os.remove(flag)
-                return self.send(503, {"error": "unavailable"})
-            query = parse_qs(url.query)
-            self.send(200, search(query.get("q", [""])[0].strip(), max(1, int(query.get("page", ["1"])[0]))))
+                with open(flag) as f:
+                    wanted = f.read().strip()
+                if wanted in ("", str(page)):
+                    os.remove(flag)
+                    return self.send(503, {"error": "unavailable"})
+            self.send(200, search(query.get("q", [""])[0].strip(), page))
         elif path and path.startswith("images/") and os.path.basename(path) in CATALOG:
             name = os.path.basename(path)
             with open(os.path.join(SAMPLES, name), "rb") as f:

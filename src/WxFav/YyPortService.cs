@@ -82,6 +82,9 @@ namespace WxFav
                 for (int k = 0; k < info.Frames; k++)
                     merged.Add(source.Skip(k * policy.FrameStep).Take(policy.FrameStep).DefaultIfEmpty(100).Sum());
                 byte[] gif = Retime(File.ReadAllBytes(output), info.Frames, merged, policy.MaxBytes);
+                // NormalizeDelays also refuses a frame count that does not match: that is no size problem
+                if (gif == null && Retime(File.ReadAllBytes(output), info.Frames, merged, int.MaxValue) == null)
+                    throw new InvalidDataException("转换结果无效");
                 if (gif == null)
                 {
                     string smaller = Path.Combine(tempDir, Guid.NewGuid().ToString("N") + ".gif");

@@ -128,6 +128,10 @@ namespace WxEmojiSearch {
                     g.DrawString("Enter 搜索  ·  双击表情复制  ·  拖到微信输入框发送", _hintFont, faintBrush, margin, footerTop);
                 }
             }
+            // The areas were rebuilt above, so the hover and its cursor follow the one now under
+            // the mouse.
+            _hover = Find(mouse);
+            Cursor = _hover == null ? Cursors.Default : Cursors.Hand;
         }
 
         private void DrawSectionHeader(Graphics graphics, string text, float top, float margin, float scale) {

@@ -139,9 +139,9 @@ namespace WxFav
                 throw new InvalidDataException("更新任务位置无效");
             }
             job.Target=Path.GetFullPath(job.Target);
-            // Only .exe targets under the cache root are accepted.
+            // Only .exe targets outside the cache root are accepted.
             if ((!job.Target.EndsWith(".exe",StringComparison.OrdinalIgnoreCase))
-                  || !job.Target.StartsWith(UpdateEngine.CacheRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) {
+                  || job.Target.StartsWith(UpdateEngine.CacheRoot+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) {
                 throw new InvalidDataException("更新目标无效");
             }
             UpdateEngine.CheckPath(path);

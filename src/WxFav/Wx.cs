@@ -344,8 +344,8 @@ namespace WxFav
                 if (Directory.Exists(p) && String.Equals(Path.GetFileName(p), "Persist", StringComparison.OrdinalIgnoreCase)) return p;
                 // 用户可能直接选到了 Persist 下的子目录
                 DirectoryInfo par = Directory.GetParent(p);
-                // This returns a directory named Persist that sits beside p, in p's parent.
-                if (par != null && Directory.Exists(Path.Combine(par.FullName, "Persist"))) return Path.Combine(par.FullName, "Persist");
+                // This returns p's parent when that parent is the Persist directory.
+                if (par != null && par.Exists && String.Equals(par.Name, "Persist", StringComparison.OrdinalIgnoreCase)) return par.FullName;
             }
             catch { }
             return null;

@@ -76,4 +76,28 @@ public class SearchTests
             Assert.Equal(5, raised.Count);
         }
     }
+
+    [Fact]
+    public void AHotChipStopsHoveringWhenTheMouseLeavesAfterARepaint()
+    {
+        using (var view = new LandingView { Width = 700, Height = 500 })
+        using (var bitmap = new System.Drawing.Bitmap(700, 500))
+        using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+        {
+            // The first hot chip sits at 40,160 at 96 dpi; the real pointer is put on it, as painting reads it.
+            var onChip = new System.Drawing.Point(50, 178);
+            Cursor.Position = view.PointToScreen(onChip);
+            var paint = new PaintEventArgs(graphics, new System.Drawing.Rectangle(0, 0, 700, 500));
+            Invoke(view, "OnPaint", paint);
+            Invoke(view, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, onChip.X, onChip.Y, 0));
+            Assert.Equal(Cursors.Hand, view.Cursor);
+            // Moving onto the chip repaints it.
+            Invoke(view, "OnPaint", paint);
+            Invoke(view, "OnMouseLeave", System.EventArgs.Empty);
+            Assert.Equal(Cursors.Default, view.Cursor);
+        }
+    }
+
+    static void Invoke(Control control, string name, object args) =>
+        control.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new[] { args });
 }

@@ -66,15 +66,16 @@ public class StoreTests
     {
         var id = Guid.NewGuid().ToString("N");
         var other = Path.Combine(Path.GetTempPath(), "job_" + id);
-        var target = Path.Combine(UpdateEngine.CacheRoot, id, "update.exe");
+        // The target is the installed program, which sits outside the update cache.
+        var target = Path.Combine(Path.GetTempPath(), "x.exe");
         try
         {
             Assert.Equal(Path.Combine(UpdateEngine.CacheRoot, id), UpdateJob.Read(Job(id, target)).DirectoryPath);
             Assert.Equal("更新任务过大", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job(id, target, null, 40000))).Message);
             Assert.Equal("更新任务无效", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job("../" + id, target, Path.Combine(UpdateEngine.CacheRoot, id)))).Message);
             Assert.Equal("更新任务位置无效", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job(id, target, other))).Message);
-            Assert.Equal("更新目标无效", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job(id, Path.Combine(Path.GetTempPath(), "x.exe")))).Message);
-            Assert.Equal("更新目标无效", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job(id, Path.Combine(UpdateEngine.CacheRoot, id, "update.txt")))).Message);
+            Assert.Equal("更新目标无效", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job(id, Path.Combine(UpdateEngine.CacheRoot, id, "update.exe")))).Message);
+            Assert.Equal("更新目标无效", Assert.Throws<InvalidDataException>(() => UpdateJob.Read(Job(id, Path.Combine(Path.GetTempPath(), "x.txt")))).Message);
         }
         finally
         {

@@ -37,18 +37,18 @@ public class WxTests
     }
 
     [Fact]
-    public void ResolvePersistFindsItFromTheAccountItselfOrBesideIt()
+    public void ResolvePersistFindsItFromTheAccountItselfOrBelowIt()
     {
         var root = Path.Combine(Path.GetTempPath(), "wxid_" + Guid.NewGuid().ToString("N"));
         var persist = FavoritesTests.MakeAccount(root).Persist;
-        var beside = Path.Combine(Path.GetDirectoryName(persist), "Other");
-        Directory.CreateDirectory(beside);
+        var below = Path.Combine(persist, "Other");
+        Directory.CreateDirectory(below);
         try
         {
             // Wx joins with backslashes, which MONO_IOMAP lets stand here.
             Assert.Equal(persist, Wx.ResolvePersist(root + "/").Replace('\\', '/'));
             Assert.Equal(persist, Wx.ResolvePersist(persist));
-            Assert.Equal(persist, Wx.ResolvePersist(beside));
+            Assert.Equal(persist, Wx.ResolvePersist(below));
             Assert.Null(Wx.ResolvePersist(Path.GetTempPath()));
         }
         finally { Directory.Delete(root, true); }

@@ -10,7 +10,7 @@ namespace WxEmojiSearch {
         /// Caps both Load and Save, so at most 12 terms are ever kept and any extra lines are
         /// dropped.
         /// </summary>
-        private const int MaxHistory = 12;
+        internal const int MaxHistory = 12;
 
         internal static string DataDirectory {
             get { return Path.Combine(

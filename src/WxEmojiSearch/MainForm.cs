@@ -352,8 +352,7 @@ namespace WxEmojiSearch
             var token = cancellation.Token;
             try
             {
-                YySearchImport.Prepared preparation;
-                preparation = await System.Threading.Tasks.Task.Run(() => YySearchImport.Prepare(selection.Data, selection.Hit.ImageId, token), token);
+                YySearchImport.Prepared preparation = await System.Threading.Tasks.Task.Run(() => YySearchImport.Prepare(selection.Data, selection.Hit.ImageId, token), token);
                 // Task.Run's token only prevents a task from starting. This check catches a cancel
                 // that arrived while Prepare was running.
                 token.ThrowIfCancellationRequested();
@@ -520,7 +519,7 @@ namespace WxEmojiSearch
             // entries.
             _history.RemoveAll((item) => string.Equals(item, keyword, StringComparison.OrdinalIgnoreCase));
             _history.Insert(0, keyword);
-            if (_history.Count > 12) _history.RemoveRange(12, _history.Count - 12);
+            if (_history.Count > HistoryStore.MaxHistory) _history.RemoveRange(HistoryStore.MaxHistory, _history.Count - HistoryStore.MaxHistory);
             HistoryStore.Save(_history);
             _landing.SetRecent(_history);
         }
@@ -650,13 +649,13 @@ namespace WxEmojiSearch
         private void LayoutEdit()
         {
             var scale = Theme.Scale(this);
-            var trailing = (int)Math.Round(44 * scale);
+            var leading = (int)Math.Round(44 * scale);
             var inset = (int)Math.Round(38 * scale);
             var preferred = _edit.PreferredHeight;
             // The edit is centred vertically, then raised by one scaled pixel. The left offset of
             // 44 clears the lens, and the right inset of 38 clears the clear button.
             var top = Math.Max(0, (Height - preferred) / 2 - (int)Math.Round(scale));
-            _edit.SetBounds(trailing, top, Math.Max(20, Width - trailing - inset), preferred);
+            _edit.SetBounds(leading, top, Math.Max(20, Width - leading - inset), preferred);
         }
 
         protected override void OnPaint(PaintEventArgs e)

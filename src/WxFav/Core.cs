@@ -103,7 +103,7 @@ namespace WxFav
         internal static int[] FrameDelays(byte[] gif)
         {
             // A delay that is absent, 0 or 1 is reported as 10 centiseconds.
-            return ReadFrames(gif).Select(f => { var ms = f.DelayOffset < 0 ? 0 : gif[f.DelayOffset] | (gif[f.DelayOffset + 1] << 8); return ms > 1 ? ms : 10; }).ToArray();
+            return ReadFrames(gif).Select(f => { var cs = f.DelayOffset < 0 ? 0 : gif[f.DelayOffset] | (gif[f.DelayOffset + 1] << 8); return cs > 1 ? cs : 10; }).ToArray();
         }
 
         internal static byte[] NormalizeDelays(byte[] gif, int count, int maximum)
@@ -293,7 +293,7 @@ namespace WxFav
             int gifQuality, int frameStep, out WxInfo info);
 
         [DllImport("wxsticker.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern int wx_thumb_png(byte[] data, int len, int maxSide, out IntPtr buf, out int len2, out WxInfo info);
+        public static extern int wx_thumb_png(byte[] data, int len, int maxSide, out IntPtr buf, out int pngLen, out WxInfo info);
 
         [DllImport("wxsticker.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern void wx_free(IntPtr p);

@@ -93,11 +93,11 @@ int wx_convert(const uint8_t *data, int len, const uint16_t *outPath, int maxSid
 }
 
 /* The first frame as a PNG no larger than maxSide; free the buffer with wx_free. */
-int wx_thumb_png(const uint8_t *data, int len, int maxSide, uint8_t **buf, int *len2, WxInfo *info)
+int wx_thumb_png(const uint8_t *data, int len, int maxSide, uint8_t **buf, int *pngLen, WxInfo *info)
 {
     int code;
     *buf = NULL;
-    *len2 = 0;
+    *pngLen = 0;
     memset(info, 0, sizeof *info);
     MagickWand *wand = read_image(data, len, &code);
     if (!wand) return code;
@@ -115,7 +115,7 @@ int wx_thumb_png(const uint8_t *data, int len, int maxSide, uint8_t **buf, int *
     if (!blob) return 3;
     *buf = malloc(size);
     memcpy(*buf, blob, size);
-    *len2 = (int)size;
+    *pngLen = (int)size;
     MagickRelinquishMemory(blob);
     return 0;
 }

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using WxFav;
 
 namespace WxFav
 {
@@ -63,7 +62,8 @@ namespace WxFav
                 throw new InvalidDataException("更新信息已过期，请校准系统时间后重试");
             }
             // A disabled service raises ServiceException rather than a data error.
-            if (!((JsonFields.Get(manifest,"enabled") is bool)&&((bool)JsonFields.Get(manifest,"enabled")))) {                throw new ServiceException("服务已关闭",null);
+            if (!((JsonFields.Get(manifest,"enabled") is bool)&&((bool)JsonFields.Get(manifest,"enabled")))) {
+                throw new ServiceException("服务已关闭",null);
             }
             object version=JsonFields.Get(manifest,"version"),size=JsonFields.Get(manifest,"size");
             if (!((version is int)&&((int)version>=1)&&((int)version<=65535)&&(size is int))) {

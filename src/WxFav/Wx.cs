@@ -412,8 +412,7 @@ namespace WxFav
                             if (ok) n -= pad;
                         }
                         ms.Write(plain, 0, n);
-                        byte[] data = ms.ToArray();
-                        return data;
+                        return ms.ToArray();
                     }
                 }
             }
